@@ -1,7 +1,5 @@
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
-using Autodesk.Revit.UI.Events;
 
 namespace TalreVio.Revit;
 
