@@ -32,10 +32,9 @@ namespace Autodesk.Revit.DB
         public ModelPath? CentralModelPath { get; set; }
         public bool IsModelInCloud => CloudModelPath is not null;
         public bool IsWorkshared => CentralModelPath is not null;
-        public Units Units { get; set; } = new();
         public ModelPath GetCloudModelPath() => CloudModelPath!;
         public ModelPath? GetWorksharingCentralModelPath() => CentralModelPath;
-        public Units GetUnits() => Units;
+        public Units GetUnits() => new();
         public Element GetElement(ElementId id) => Elements.Find(element => element.Id == id)!;
 
         /// <summary>Writes an IFC2X3 STEP file with one entity line per element.</summary>
@@ -93,17 +92,15 @@ namespace Autodesk.Revit.DB
 
     public class View3D(Document document) : View(document)
     {
-        private ViewOrientation3D? orientation;
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId) => new(document);
-        public void SetOrientation(ViewOrientation3D newViewOrientation3D) => orientation = newViewOrientation3D;
-        public ViewOrientation3D? GetOrientation() => orientation;
+
+        /// <summary>Turning the camera is Revit's display; the stand-in draws nothing.</summary>
+        public void SetOrientation(ViewOrientation3D newViewOrientation3D) { }
     }
 
-    public class ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection) : APIObject
+    public class ViewOrientation3D : APIObject
     {
-        public XYZ EyePosition => eyePosition;
-        public XYZ UpDirection => upDirection;
-        public XYZ ForwardDirection => forwardDirection;
+        public ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection) { }
     }
 
     public class RevitLinkInstance(Document document) : Element(document)
@@ -140,11 +137,12 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Transaction(Document document, string name) : APIObject
+    public class Transaction : APIObject
     {
+        private readonly Document document;
         private TransactionStatus status;
         private List<Element> before = [];
-        public string GetName() => name;
+        public Transaction(Document document, string name) => this.document = document;
         public TransactionStatus GetStatus() => status;
 
         public TransactionStatus Start()
@@ -203,28 +201,22 @@ namespace Autodesk.Revit.DB
     public static class SpecTypeId { public static ForgeTypeId Length => new("autodesk.spec.aec:length-2.0.0"); }
     public static class UnitTypeId { public static ForgeTypeId Millimeters => new("autodesk.unit.unit:millimeters-1.0.1", 304.8); }
     public class FormatOptions(ForgeTypeId unit) { public ForgeTypeId GetUnitTypeId() => unit; }
-    public class Units { public ForgeTypeId LengthUnit { get; set; } = UnitTypeId.Millimeters; public FormatOptions GetFormatOptions(ForgeTypeId specTypeId) => new(LengthUnit); }
+    public class Units { public FormatOptions GetFormatOptions(ForgeTypeId specTypeId) => new(UnitTypeId.Millimeters); }
     public static class UnitUtils { public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * unitTypeId.PerFoot; }
 
-    public class InCanvasControlData(string imagePath, XYZ position) : APIObject
+    public class InCanvasControlData : APIObject
     {
-        public string ImagePath => imagePath;
-        public XYZ Position => position;
+        public InCanvasControlData(string imagePath, XYZ position) { }
     }
 
+    /// <summary>Temporary graphics are Revit's display; the stand-in only numbers the controls.</summary>
     public class TemporaryGraphicsManager
     {
         private static readonly ConditionalWeakTable<Document, TemporaryGraphicsManager> managers = new();
-        private readonly List<(InCanvasControlData Data, ElementId ViewId, string Tooltip)> controls = [];
+        private int count;
         public static TemporaryGraphicsManager GetTemporaryGraphicsManager(Document document) => managers.GetValue(document, _ => new());
-
-        public int AddControl(InCanvasControlData data, ElementId dbViewId)
-        {
-            controls.Add((data, dbViewId, ""));
-            return controls.Count - 1;
-        }
-
-        public void SetTooltip(int index, string tooltip) => controls[index] = controls[index] with { Tooltip = tooltip };
+        public int AddControl(InCanvasControlData data, ElementId dbViewId) => count++;
+        public void SetTooltip(int index, string tooltip) { }
     }
 }
 

@@ -6,7 +6,6 @@ namespace Autodesk.Revit.DB;
 
 public class APIObject : IDisposable
 {
-    public bool IsValidObject { get; set; } = true;
     public virtual void Dispose() { }
 }
 
@@ -90,7 +89,6 @@ public class Line : Curve
 public class IntersectionResult : APIObject
 {
     public double Distance { get; init; }
-    public XYZ XYZPoint { get; init; } = XYZ.Zero;
 }
 
 /// <summary>An axis-aligned rectangle, one side of a box-shaped solid.</summary>
@@ -98,11 +96,11 @@ public class Face(XYZ min, XYZ max) : APIObject
 {
     public IntersectionResult? Project(XYZ point)
     {
-        var projected = point;
+        double distance = 0;
         for (var i = 0; i < 3; i++)
-            if (min[i] == max[i]) projected = projected.With(i, min[i]);
+            if (min[i] == max[i]) distance = Math.Abs(point[i] - min[i]);
             else if (point[i] < min[i] || point[i] > max[i]) return null;
-        return new() { Distance = (point - projected).GetLength(), XYZPoint = projected };
+        return new() { Distance = distance };
     }
 }
 

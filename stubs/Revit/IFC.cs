@@ -8,18 +8,18 @@ namespace Autodesk.Revit.DB.IFC
 
     public class IFCExportOptions : APIObject
     {
-        public Dictionary<string, string> Options { get; } = [];
+        private readonly Dictionary<string, string> options = [];
         public IFCVersion FileVersion { get; set; }
         public ElementId FilterViewId { get; set; } = ElementId.InvalidElementId;
         public bool ExportBaseQuantities { get; set; }
         public bool WallAndColumnSplitting { get; set; }
         public int SpaceBoundaryLevel { get; set; }
-        public void AddOption(string name, string value) => Options[name] = value;
+        public void AddOption(string name, string value) => options[name] = value;
     }
 
-    public class IFCLinkDocumentExportScope(Document document) : APIObject
+    public class IFCLinkDocumentExportScope : APIObject
     {
-        public Document Document => document;
+        public IFCLinkDocumentExportScope(Document document) { }
     }
 
     public class IFCParameterTemplate

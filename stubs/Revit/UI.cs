@@ -6,9 +6,9 @@ namespace Autodesk.Revit.Attributes
     public enum TransactionMode { Manual, ReadOnly }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public class TransactionAttribute(TransactionMode mode) : Attribute
+    public class TransactionAttribute : Attribute
     {
-        public TransactionMode Mode => mode;
+        public TransactionAttribute(TransactionMode mode) { }
     }
 }
 
@@ -21,11 +21,10 @@ namespace Autodesk.Revit.Exceptions
 
 namespace Autodesk.Revit.UI.Selection
 {
+    /// <summary>Selecting is Revit's display; the stand-in shows nothing.</summary>
     public class Selection
     {
-        private ICollection<ElementId> ids = [];
-        public ICollection<ElementId> GetElementIds() => ids;
-        public void SetElementIds(ICollection<ElementId> elementIds) => ids = elementIds;
+        public void SetElementIds(ICollection<ElementId> elementIds) { }
     }
 }
 
@@ -34,7 +33,6 @@ namespace Autodesk.Revit.UI
     public enum Result { Failed = -1, Succeeded, Cancelled }
     public enum TaskDialogCommonButtons { None, Close }
     public enum TaskDialogResult { None, Close }
-    public enum ExternalEventRequest { Accepted, Pending }
     public class ElementSet { }
     public class CategorySet { }
 
@@ -60,20 +58,11 @@ namespace Autodesk.Revit.UI
         string GetName();
     }
 
-    /// <summary>Revit runs a raised event's handler when it is idle; this stand-in has no idle loop and only marks it pending.</summary>
+    /// <summary>Revit runs a raised event's handler when it is idle; the stand-in has no idle loop.</summary>
     public class ExternalEvent
     {
-        private ExternalEvent(IExternalEventHandler handler) => Handler = handler;
-        internal IExternalEventHandler Handler { get; }
-        public bool IsPending { get; private set; }
-        public static ExternalEvent Create(IExternalEventHandler handler) => new(handler);
-
-        public ExternalEventRequest Raise()
-        {
-            var request = IsPending ? ExternalEventRequest.Pending : ExternalEventRequest.Accepted;
-            IsPending = true;
-            return request;
-        }
+        public static ExternalEvent Create(IExternalEventHandler handler) => new();
+        public void Raise() { }
     }
 
     public class ExternalCommandData { public UIApplication Application { get; set; } = new(); }
@@ -105,11 +94,9 @@ namespace Autodesk.Revit.UI
 
     public class RibbonItemData(string name) { public string Name => name; }
 
-    public class PushButtonData(string name, string text, string assemblyName, string className) : RibbonItemData(name)
+    public class PushButtonData : RibbonItemData
     {
-        public string Text => text;
-        public string AssemblyName => assemblyName;
-        public string ClassName => className;
+        public PushButtonData(string name, string text, string assemblyName, string className) : base(name) { }
         public System.Windows.Media.ImageSource? Image { get; set; }
         public System.Windows.Media.ImageSource? LargeImage { get; set; }
         public string? AvailabilityClassName { get; set; }
