@@ -102,7 +102,8 @@ public sealed class BcfCommand : IExternalCommand
         if (point is not null)
         {
             var near = found.Any(item => BcfGeometry.NearGeometry(
-                item.Element.get_Geometry(new Options()).OfType<Solid>(),
+                (item.Element.get_Geometry(new Options()) ?? Enumerable.Empty<GeometryObject>())
+                    .SelectMany(geometry => geometry is GeometryInstance instance ? (IEnumerable<GeometryObject>)instance.GetInstanceGeometry() : [geometry]).OfType<Solid>(),
                 item.Link is null ? point : item.Link.GetTransform().Inverse.OfPoint(point), PointToleranceFeet));
             text.Add(near ? "BCF-punktet ligger ved de fundne bygningsdele." : "BCF-punktet ligger ikke ved de fundne bygningsdele.");
             if (near) text.Add(BcfMarker.Add(document, view, point, issue.Title));

@@ -77,7 +77,7 @@ namespace Autodesk.Revit.DB
         public List<Solid> Solids { get; } = [];
         public void Set(BuiltInParameter id, object value) => parameters[id] = new(value);
         public Parameter? get_Parameter(BuiltInParameter id) => parameters.GetValueOrDefault(id);
-        public GeometryElement get_Geometry(Options options) => new(Solids);
+        public GeometryElement? get_Geometry(Options options) => new(Solids);
 
         public BoundingBoxXYZ? get_BoundingBox(View? view) => Solids.Count == 0 ? null : new()
         {

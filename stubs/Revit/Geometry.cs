@@ -73,6 +73,12 @@ public class GeometryElement(IEnumerable<GeometryObject> objects) : GeometryObje
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
+/// <summary>A family instance's geometry, already placed in the model.</summary>
+public class GeometryInstance(GeometryElement geometry) : GeometryObject
+{
+    public GeometryElement GetInstanceGeometry() => geometry;
+}
+
 public abstract class Curve : GeometryObject
 {
     public abstract XYZ GetEndPoint(int index);
