@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.Json;
-using System.Security.Cryptography;
 using Autodesk.Revit.Attributes;
 using Microsoft.Win32;
 using Autodesk.Revit.DB;

@@ -1,5 +1,4 @@
 using System.Reflection;
-using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
