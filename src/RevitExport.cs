@@ -30,19 +30,19 @@ public sealed class ExportCommand : IExternalCommand
         string? stage = null;
         try
         {
-            var fd = new OpenFolderDialog
+            var dialog = new OpenFolderDialog
             {
                 Title = "X-PORT · Vælg mappe til IFC-eksport",
                 Multiselect = false
             };
-            if (fd.ShowDialog() != true) return Result.Cancelled;
-            LocalFiles.RequireConfiguredFolder(fd.FolderName);
+            if (dialog.ShowDialog() != true) return Result.Cancelled;
+            LocalFiles.RequireConfiguredFolder(dialog.FolderName);
 
             var operation = Guid.NewGuid().ToString("N");
             var stamp = DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmssfff'Z'", CultureInfo.InvariantCulture);
-            var final = IOPath.Combine(fd.FolderName, "X-PORT-" + LocalFiles.SafeName(document.Title) + "-" + stamp + "-" +
+            var final = IOPath.Combine(dialog.FolderName, "X-PORT-" + LocalFiles.SafeName(document.Title) + "-" + stamp + "-" +
                                                       operation[..8]);
-            stage = IOPath.Combine(fd.FolderName, ".talrevio-staging-" + operation);
+            stage = IOPath.Combine(dialog.FolderName, ".talrevio-staging-" + operation);
             LocalFiles.RequireNoRedirects(stage);
             Directory.CreateDirectory(stage);
             var marker = IOPath.Combine(stage, ".write-probe");
