@@ -73,15 +73,14 @@ public static class BcfData
         if (element is null) return null;
         var result = new double[3];
         for (var i = 0; i < 3; i++)
-            if (!double.TryParse(element.Element(((XName[])["X", "Y", "Z"])[i])?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out result[i]) || !double.IsFinite(result[i]))
+            if (!double.TryParse(element.Element("XYZ"[i].ToString())?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out result[i]) || !double.IsFinite(result[i]))
                 throw new InvalidDataException("BCF indeholder ugyldige koordinater.");
         return result;
     }
 
     public static IReadOnlyList<BcfIssue> Load(string path)
     {
-        var fileInfo = new FileInfo(path);
-        if (fileInfo.Length > 50L * 1024 * 1024) throw new InvalidDataException("BCF-filen må højst fylde 50 MB.");
+        if (new FileInfo(path).Length > 50L * 1024 * 1024) throw new InvalidDataException("BCF-filen må højst fylde 50 MB.");
         using var archive = ZipFile.OpenRead(path);
         if (archive.Entries.Count > 10_000) throw new InvalidDataException("BCF-filen indeholder for mange filer.");
         var version = Read(archive.GetEntry("bcf.version") ?? throw new InvalidDataException("Filen mangler BCF-version."));
@@ -91,8 +90,7 @@ public static class BcfData
         var issues = new List<BcfIssue>();
         foreach (var markupEntry in archive.Entries.Where(e => e.FullName.EndsWith("/markup.bcf", StringComparison.OrdinalIgnoreCase)))
         {
-            var document = Read(markupEntry);
-            var markup = document.Root;
+            var markup = Read(markupEntry).Root;
             if (markup?.Name != "Markup") throw new InvalidDataException("Ugyldigt BCF-emne.");
             var viewFile = markup.Element("Viewpoints")?.Element("Viewpoint")?.Value;
             if (string.IsNullOrWhiteSpace(viewFile)) continue;
