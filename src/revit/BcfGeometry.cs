@@ -16,9 +16,8 @@ internal static class BcfGeometry
                 using var options = new SolidCurveIntersectionOptions { ResultType = SolidCurveIntersectionMode.CurveSegmentsInside };
                 using var intersection = solid.IntersectWithCurve(line, options);
                 if (intersection.SegmentCount > 0) return true;
-                foreach (var faceObject in solid.Faces)
+                foreach (Face face in solid.Faces)
                 {
-                    var face = (Face)faceObject;
                     var projection = face.Project(point);
                     if (projection is not null && projection.Distance <= tolerance) return true;
                 }
